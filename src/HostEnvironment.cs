@@ -95,7 +95,10 @@ namespace Nucleus.Coop.Host
                 AssetsFolder = Path.Combine(installFolder, "gui"),
                 HandlersFolder = Path.Combine(installFolder, "handlers"),
                 UserDataFolder = Path.Combine(installFolder, "webview", "ui"),
-                StartUri = new Uri(StartUrl)
+                StartUri = new Uri(StartUrl),
+#if DEBUG
+                IsDebug = true
+#endif
             };
 
             // The bundled UI origin is always in the list and always first; the dev server origin

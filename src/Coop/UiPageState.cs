@@ -1,0 +1,9 @@
+namespace Nucleus.Coop.Services
+{
+    public enum UiPageState
+    {
+        Loading,
+        Ready,
+        Closed
+    }
+}
