@@ -38,8 +38,11 @@ namespace Nucleus.Coop.Host
             try
             {
                 // The parsed AbsoluteUri is passed, not the raw string; shell execution lets
-                // Windows choose the default browser.
-                Process.Start(new ProcessStartInfo(uri.AbsoluteUri) { UseShellExecute = true });
+                // Windows choose the default browser. Mono's shell execution cannot open a URL, so
+                // there the desktop's opener, xdg-open, takes it.
+                Process.Start(Environment.OSVersion.Platform == PlatformID.Unix
+                    ? new ProcessStartInfo("xdg-open", "\"" + uri.AbsoluteUri + "\"")
+                    : new ProcessStartInfo(uri.AbsoluteUri) { UseShellExecute = true });
                 return true;
             }
             catch (Exception e)

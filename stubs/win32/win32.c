@@ -1,8 +1,8 @@
 /* Stand-in for the Win32 DLLs the host calls (user32, dwmapi, shcore, shell32,
- * kernel32, xinput1_4) on Linux under Mono. One X screen is the one monitor
- * at 96 DPI; window state is kept per handle and mirrored on the Mono X11
- * toplevel the way a window manager would, so WinForms sees the change. XInputGetState reads the pads from
- * the file named by XINPUT_STANDIN. */
+ * kernel32, xinput1_4) on Linux under Mono. One X screen is the one monitor at
+ * 96 DPI; window state is kept per handle and mirrored on the Mono X11 toplevel
+ * the way a window manager would, so WinForms sees the change. XInputGetState
+ * reads the pads from the file named by XINPUT_STANDIN. */
 #include <dlfcn.h>
 #include <pthread.h>
 #include <stdio.h>
@@ -27,7 +27,8 @@ typedef struct { int cbSize; RECT rcMonitor, rcWork; unsigned dwFlags; } MONITOR
 
 /* ---- libX11, loaded on first use ---- */
 static void *dpy;
-static int xtried, scr_w = 1920, scr_h = 1080;
+static int scr_w = 1920, scr_h = 1080;
+static pthread_once_t xonce = PTHREAD_ONCE_INIT;
 static pthread_mutex_t xlock = PTHREAD_MUTEX_INITIALIZER;
 static int (*pQueryTree)(void *, XID, XID *, XID *, XID **, unsigned *);
 static int (*pGetGeometry)(void *, XID, XID *, int *, int *, unsigned *, unsigned *, unsigned *, unsigned *);
@@ -35,33 +36,37 @@ static int (*pMoveResize)(void *, XID, int, int, unsigned, unsigned);
 static int (*pChangeProperty)(void *, XID, XID, XID, int, int, const void *, int);
 static XID (*pInternAtom)(void *, const char *, int);
 static int (*pFree)(void *);
-static int (*pFlush)(void *);
+static int (*pSync)(void *, int);
+static void *(*pSetErrorHandler)(void *);
 static XID root, active;
+
+static void x11_open(void)
+{
+    void *l = dlopen("libX11.so.6", RTLD_NOW);
+    void *(*open)(const char *) = l ? dlsym(l, "XOpenDisplay") : 0;
+    if (open && (dpy = open(NULL))) {
+        int (*def)(void *) = dlsym(l, "XDefaultScreen");
+        int (*w)(void *, int) = dlsym(l, "XDisplayWidth");
+        int (*h)(void *, int) = dlsym(l, "XDisplayHeight");
+        XID (*r)(void *, int) = dlsym(l, "XRootWindow");
+        int s = def(dpy);
+        scr_w = w(dpy, s);
+        scr_h = h(dpy, s);
+        root = r(dpy, s);
+        pQueryTree = dlsym(l, "XQueryTree");
+        pGetGeometry = dlsym(l, "XGetGeometry");
+        pMoveResize = dlsym(l, "XMoveResizeWindow");
+        pChangeProperty = dlsym(l, "XChangeProperty");
+        pInternAtom = dlsym(l, "XInternAtom");
+        pFree = dlsym(l, "XFree");
+        pSync = dlsym(l, "XSync");
+        pSetErrorHandler = dlsym(l, "XSetErrorHandler");
+    }
+}
 
 static int x11(void)
 {
-    if (!xtried) {
-        xtried = 1;
-        void *l = dlopen("libX11.so.6", RTLD_NOW);
-        void *(*open)(const char *) = l ? dlsym(l, "XOpenDisplay") : 0;
-        if (open && (dpy = open(NULL))) {
-            int (*def)(void *) = dlsym(l, "XDefaultScreen");
-            int (*w)(void *, int) = dlsym(l, "XDisplayWidth");
-            int (*h)(void *, int) = dlsym(l, "XDisplayHeight");
-            XID (*r)(void *, int) = dlsym(l, "XRootWindow");
-            int s = def(dpy);
-            scr_w = w(dpy, s);
-            scr_h = h(dpy, s);
-            root = r(dpy, s);
-            pQueryTree = dlsym(l, "XQueryTree");
-            pGetGeometry = dlsym(l, "XGetGeometry");
-            pMoveResize = dlsym(l, "XMoveResizeWindow");
-            pChangeProperty = dlsym(l, "XChangeProperty");
-            pInternAtom = dlsym(l, "XInternAtom");
-            pFree = dlsym(l, "XFree");
-            pFlush = dlsym(l, "XFlush");
-        }
-    }
+    pthread_once(&xonce, x11_open);
     return dpy != 0;
 }
 
@@ -107,26 +112,32 @@ static struct win *find(void *h, int add)
 /* What a window manager would do, so Mono's X11 driver notices: it reacts to
  * _NET_WM_STATE on the toplevel (WM_WINDOWPOSCHANGED, so OnSizeChanged), to
  * ConfigureNotify, and to the root's _NET_ACTIVE_WINDOW (WM_ACTIVATE). */
+static int ignore(void *d, void *e) { return 0; } /* a stale handle is no reason to exit */
+
 static void show(struct win *s, int from)
 {
     XID top, v[2], b;
     unsigned u;
     pthread_mutex_lock(&xlock);
-    if (x11() && (top = toplevel(s->h))) {
-        if (s->state == MAXIMIZED && from == NORMAL)
-            s->saved = pGetGeometry(dpy, top, &b, &s->x, &s->y, &s->w, &s->hgt, &u, &u);
-        if (s->state == MAXIMIZED && from != MAXIMIZED)
-            pMoveResize(dpy, top, 0, 0, scr_w, scr_h);
-        else if (s->state == NORMAL && s->saved && from != NORMAL)
-            pMoveResize(dpy, top, s->x, s->y, s->w, s->hgt);
-        v[0] = pInternAtom(dpy, s->state == MINIMIZED ? "_NET_WM_STATE_HIDDEN" : "_NET_WM_STATE_MAXIMIZED_VERT", 0);
-        v[1] = pInternAtom(dpy, "_NET_WM_STATE_MAXIMIZED_HORZ", 0);
-        if (s->state != from)
-            set_atoms(top, "_NET_WM_STATE", "ATOM", v, s->state == NORMAL ? 0 : s->state == MINIMIZED ? 1 : 2);
-        if ((v[0] = toplevel(foreground)) != active)
-            set_atoms(root, "_NET_ACTIVE_WINDOW", "WINDOW", v, 1);
-        active = v[0];
-        pFlush(dpy);
+    if (x11()) {
+        void *old = pSetErrorHandler(ignore);
+        if ((top = toplevel(s->h))) {
+            v[0] = pInternAtom(dpy, s->state == MINIMIZED ? "_NET_WM_STATE_HIDDEN" : "_NET_WM_STATE_MAXIMIZED_VERT", 0);
+            v[1] = pInternAtom(dpy, "_NET_WM_STATE_MAXIMIZED_HORZ", 0);
+            if (s->state != from)
+                set_atoms(top, "_NET_WM_STATE", "ATOM", v, s->state == NORMAL ? 0 : s->state == MINIMIZED ? 1 : 2);
+            if (s->state == MAXIMIZED && from == NORMAL)
+                s->saved = pGetGeometry(dpy, top, &b, &s->x, &s->y, &s->w, &s->hgt, &u, &u);
+            if (s->state == MAXIMIZED && from != MAXIMIZED)
+                pMoveResize(dpy, top, 0, 0, scr_w, scr_h);
+            else if (s->state == NORMAL && s->saved && from != NORMAL)
+                pMoveResize(dpy, top, s->x, s->y, s->w, s->hgt);
+            if ((v[0] = toplevel(foreground)) != active)
+                set_atoms(root, "_NET_ACTIVE_WINDOW", "WINDOW", v, 1);
+            active = v[0];
+        }
+        pSync(dpy, 0);
+        pSetErrorHandler(old);
     }
     pthread_mutex_unlock(&xlock);
 }
@@ -215,28 +226,32 @@ static const struct { const char *name; unsigned short bit; } buttons[] = {
 
 unsigned XInputGetState(unsigned slot, XINPUT_STATE *st)
 {
-    static unsigned packet;
+    static unsigned short last[4];
+    static unsigned packet[4];
     const char *path = getenv("XINPUT_STANDIN");
     FILE *f = path ? fopen(path, "r") : 0;
-    char line[512];
+    memset(st, 0, sizeof *st);
+    char line[512], *p;
     int found = 0;
     unsigned short held = 0;
     while (f && !found && fgets(line, sizeof line, f)) {
-        char *tok = strtok(line, " \t\r\n");
+        char *tok = strtok_r(line, " \t\r\n", &p);
         if (!tok || strtoul(tok, 0, 10) != slot || *tok < '0' || *tok > '9')
             continue;
         found = 1;
-        while ((tok = strtok(NULL, " \t\r\n")))
+        while ((tok = strtok_r(NULL, " \t\r\n", &p)))
             for (unsigned i = 0; i < sizeof buttons / sizeof *buttons; i++)
                 if (!strcmp(tok, buttons[i].name))
                     held |= buttons[i].bit;
     }
     if (f)
         fclose(f);
-    if (!found)
+    if (!found || slot > 3)
         return 1167; /* ERROR_DEVICE_NOT_CONNECTED */
-    memset(st, 0, sizeof *st);
+    if (held != last[slot] || !packet[slot])
+        packet[slot]++;
+    last[slot] = held;
     st->wButtons = held;
-    st->dwPacketNumber = ++packet;
+    st->dwPacketNumber = packet[slot];
     return 0;
 }
