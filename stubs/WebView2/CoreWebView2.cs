@@ -95,6 +95,7 @@ public class CoreWebView2
         if (!starting.Cancel)
         {
             Source = uri;
+            owner.Invalidate();
             done = Load(target);
         }
 

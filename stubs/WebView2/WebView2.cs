@@ -25,6 +25,13 @@ namespace Microsoft.Web.WebView2.WinForms
             return Task.CompletedTask;
         }
 
+        /// <summary>No page is drawn: the control shows what it would have loaded.</summary>
+        protected override void OnPaint(PaintEventArgs e)
+        {
+            e.Graphics.Clear(DefaultBackgroundColor);
+            TextRenderer.DrawText(e.Graphics, "WebView2 stand-in: " + CoreWebView2?.Source, Font, new Point(24, 24), Color.Gray);
+        }
+
         protected override void Dispose(bool disposing)
         {
             CoreWebView2?.Close();

@@ -126,7 +126,7 @@ static void show(struct win *s, int from)
             v[1] = pInternAtom(dpy, "_NET_WM_STATE_MAXIMIZED_HORZ", 0);
             if (s->state != from)
                 set_atoms(top, "_NET_WM_STATE", "ATOM", v, s->state == NORMAL ? 0 : s->state == MINIMIZED ? 1 : 2);
-            if (s->state == MAXIMIZED && from == NORMAL)
+            if (s->state == MAXIMIZED && (from == NORMAL || (from == MINIMIZED && s->before_min == NORMAL)))
                 s->saved = pGetGeometry(dpy, top, &b, &s->x, &s->y, &s->w, &s->hgt, &u, &u);
             if (s->state == MAXIMIZED && from != MAXIMIZED)
                 pMoveResize(dpy, top, 0, 0, scr_w, scr_h);
