@@ -128,6 +128,21 @@ namespace Nucleus.Coop.Host.Tests
         }
 
         [Fact]
+        public void EndingASessionBringsTheWindowBack()
+        {
+            HostRun.WriteDemoHandler("300");
+            using (var host = new HostRun())
+            {
+                host.Call(1, "ISessionService", "Start", "\"demo\",2");
+                host.Call(2, "ISessionService", "End");
+                host.WaitFor("{\"event\":\"ISessionService.Ended\",\"data\":\"demo\"}");
+                host.WaitFor("\"IsFocused\":true");
+            }
+
+            Assert.DoesNotContain("Could not bring the window to the front", HostRun.Log);
+        }
+
+        [Fact]
         public void ClosingDuringASessionEndsTheGamesThenTheProgram()
         {
             HostRun.WriteDemoHandler("300");
@@ -137,7 +152,8 @@ namespace Nucleus.Coop.Host.Tests
                 Assert.Equal(2, HostRun.RunningGames);
                 host.Call(2, "IAppService", "Quit");
                 Assert.True(host.WaitForExit());
-                Assert.DoesNotContain("\"IsFocused\":true", host.Output.Substring(host.Output.IndexOf("{\"id\":2,")));
+                // No window came back: the stand-in window was never brought to the front.
+                Assert.DoesNotContain("\"IsFocused\":true", host.Output);
             }
 
             Assert.Equal(0, HostRun.RunningGames);
