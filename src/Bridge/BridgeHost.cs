@@ -23,7 +23,6 @@ namespace Nucleus.Bridge
 
         private readonly SynchronizationContext sync;
         private readonly Action<BridgeLogEntry> log;
-        private readonly JsonSerializerSettings serializerSettings;
         private readonly JsonSerializer serializer;
         private readonly ConcurrentDictionary<string, KeyValuePair<Type, object>> services =
             new ConcurrentDictionary<string, KeyValuePair<Type, object>>();
@@ -34,8 +33,7 @@ namespace Nucleus.Bridge
         {
             this.sync = sync;
             this.log = log;
-            this.serializerSettings = serializerSettings ?? new JsonSerializerSettings();
-            serializer = JsonSerializer.Create(this.serializerSettings);
+            serializer = JsonSerializer.Create(serializerSettings ?? new JsonSerializerSettings());
             Events = new BridgeEvents(this);
             ContractHash = ComputeContractHash();
             new Thread(PipeWorker) { IsBackground = true, Name = "Bridge pipe worker" }.Start();
@@ -100,11 +98,11 @@ namespace Nucleus.Bridge
             {
                 var request = JObject.Parse(json);
                 id = request["id"];
-                string name = (string)request["service"] + "." + (string)request["method"];
+                string serviceName = (string)request["service"] ?? "";
+                string methodName = (string)request["method"] ?? "";
+                string name = serviceName + "." + methodName;
                 KeyValuePair<Type, object> service;
-                MethodInfo method = services.TryGetValue((string)request["service"] ?? "", out service)
-                    ? service.Key.GetMethod((string)request["method"] ?? "")
-                    : null;
+                MethodInfo method = services.TryGetValue(serviceName, out service) ? service.Key.GetMethod(methodName) : null;
                 if (method == null)
                 {
                     Refuse(id, "Unknown service or method " + name + ".");
@@ -169,7 +167,8 @@ namespace Nucleus.Bridge
 
         private void Send(JObject message)
         {
-            string json = message.ToString(Formatting.None, serializerSettings.Converters.ToArray());
+            // The tokens were made with the serializer, so its converters have already run.
+            string json = message.ToString(Formatting.None);
             // WebView2 is called on the UI thread; without a transport the message is dropped.
             sync.Post(_ => transport?.Send(json), null);
         }
