@@ -964,11 +964,11 @@ namespace Nucleus.Coop.Host
             // Deny blocks all cross-origin requests to the UI host, Allow opens assets to any
             // origin, and DenyCors allows plain subresources from handlers but blocks cross-origin
             // fetch/XHR.
-            MapFolder(core, "ui.nucleus.example", environment.WebUiFolder, CoreWebView2HostResourceAccessKind.Deny);
-            MapFolder(core, "assets.nucleus.example", environment.AssetsFolder, CoreWebView2HostResourceAccessKind.Allow);
+            MapFolder(core, HostEnvironment.UiHost, environment.WebUiFolder, CoreWebView2HostResourceAccessKind.Deny);
+            MapFolder(core, HostEnvironment.AssetsHost, environment.AssetsFolder, CoreWebView2HostResourceAccessKind.Allow);
             MapFolder(
                 core,
-                "handlers.nucleus.example",
+                HostEnvironment.HandlersHost,
                 environment.HandlersFolder,
                 CoreWebView2HostResourceAccessKind.DenyCors);
 
