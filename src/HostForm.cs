@@ -874,11 +874,11 @@ namespace Nucleus.Coop.Host
                                   {
                                       AdditionalBrowserArguments = arguments
                                   };
-                var coreEnviroment = await CoreWebView2Environment.CreateAsync(
+                var coreEnvironment = await CoreWebView2Environment.CreateAsync(
                                          null,
                                          environment.UserDataFolder,
                                          options);
-                await view.EnsureCoreWebView2Async(coreEnviroment);
+                await view.EnsureCoreWebView2Async(coreEnvironment);
             }
             catch (WebView2RuntimeNotFoundException ex)
             {
